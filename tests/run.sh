@@ -15,24 +15,19 @@ passed=0 failed=0
 
 setup() { mono "$root/bin/Debug/net48/SELFEditorSetup.exe" >/dev/null 2>&1 & app=$!; }
 window() { timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" | head -n 1; }
-# Presses a key in a window and waits until the window is gone.
-press() {
-    [ -n "$1" ] && xdotool key --window "$1" "$2" 2>/dev/null || return 1
+# Succeeds once the command given fails, polling for ten seconds at most.
+gone() {
     for _ in $(seq 50); do
-        xdotool getwindowname "$1" >/dev/null 2>&1 || return 0
+        "$@" >/dev/null 2>&1 || return 0
         sleep 0.2
     done
     return 1
 }
+# Presses a key in a window and waits until the window is gone.
+press() { [ -n "$1" ] && xdotool key --window "$1" "$2" 2>/dev/null && gone xdotool getwindowname "$1"; }
 box() { press "$(window "$1")" "$2"; }
 # Succeeds when the setup has ended by itself, after the boxes answered so far.
-ended() {
-    for _ in $(seq 50); do
-        kill -0 "$app" 2>/dev/null || { wait "$app"; return; }
-        sleep 0.2
-    done
-    return 1
-}
+ended() { gone kill -0 "$app" && wait "$app"; }
 # Sets Word's own Startup folder, STARTUP-PATH, in Mono's registry of the current user.
 word_options() {
     local key=$HOME/.mono/registry/CurrentUser/software/microsoft/office/16.0/word/options

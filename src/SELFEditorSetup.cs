@@ -223,11 +223,11 @@ class SELFEditorSetup
         // Office installation roots (HKLM)
         try
         {
-            using (var officeOldKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Office"))
+            using (var officeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Office"))
             {
-                if (officeOldKey != null)
+                if (officeKey != null)
                 {
-                    var names = officeOldKey.GetSubKeyNames();
+                    var names = officeKey.GetSubKeyNames();
                     // Subkeys such as "16.0" start with "1", and "ClickToRun" is checked by name.
                     if (names != null && names.Any(n => n.StartsWith("1") || n == "ClickToRun"))
                         return true;
